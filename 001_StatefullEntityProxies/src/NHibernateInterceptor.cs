@@ -30,11 +30,11 @@ namespace StatefullEntityProxies
         /// NHibernate creates the real entity, which is then wrapped so every loaded object carries
         /// a StateKeeper.
         /// </summary>
-        public override object    Instantiate(string    clazz, EntityMode entityMode, object id)
+        public override object    Instantiate(string    clazz, object id)
         {           
            
             var type   = Type.GetType(clazz);
-            var entity = Factory.GetEntityPersister(clazz).Instantiate(id, entityMode);
+            var entity = Factory.GetEntityPersister(clazz).Instantiate(id);
 
             var proxy  = new StatefullEntityProxyFactory().InstantiateEntityProxy(entity);
             return proxy;
