@@ -151,8 +151,8 @@ namespace StatefullEntityProxies
         {
             get
             {
-                // Overwrites any state handed in by NHibernate with values read straight from the
-                // entity.
+                // Once there is a baseline, overwrites any state handed in by NHibernate with values
+                // read straight from the entity.
                 ReadStateFromEntity();
                 if (FindDirty().Any())
                     return true;
@@ -162,6 +162,8 @@ namespace StatefullEntityProxies
 
         private void ReadStateFromEntity()
         {
+            // With no baseline there is nothing to read; a new keeper reports not modified.
+            if (previousState == null) return;
             currentState = new Dictionary<string, object>();
             foreach (var key in previousState.Keys)
             {

@@ -83,6 +83,7 @@ namespace UnitTests
         {
             var keeper = new StateKeeper(new Father());
             Assert.IsFalse(keeper.FindDirty().Any(), "a new keeper reports nothing dirty");
+            Assert.IsFalse(keeper.IsModified, "nor is it modified before it has a baseline");
 
             var names = new[] { "Id", "Name" };
             keeper.InitState(names, new object[] { 1, "a" });
