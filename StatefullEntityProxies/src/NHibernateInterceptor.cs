@@ -33,11 +33,9 @@ namespace StatefullEntityProxies
         public override object    Instantiate(string    clazz, object id)
         {           
            
-            var type   = Type.GetType(clazz);
             var entity = Factory.GetEntityPersister(clazz).Instantiate(id);
 
-            var proxy  = new StatefullEntityProxyFactory().InstantiateEntityProxy(entity);
-            return proxy;
+            return new StatefullEntityProxyFactory().InstantiateEntityProxy(entity);
         }
        
         public override bool OnLoad(object entity, object id, object[] state, string[] propertyNames, NHibernate.Type.IType[] types)
