@@ -77,8 +77,8 @@ namespace UnitTests
             {
                 using (var tr = ses.BeginTransaction())
                 {
-                    fatherCount = ses.CreateCriteria<Father>().SetProjection(new NHibernate.Criterion.IProjection[] { NHibernate.Criterion.Projections.Max("Id") }).UniqueResult<int>();
-                    childCount = ses.CreateCriteria<Child>().SetProjection(new NHibernate.Criterion.IProjection[] { NHibernate.Criterion.Projections.Max("Id") }).UniqueResult<int>();
+                    fatherCount = ses.CreateCriteria<Father>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
+                    childCount = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
                 }
             }
 
@@ -163,7 +163,7 @@ namespace UnitTests
             {
                 using (var tr = ses.BeginTransaction())
                 {
-                    int childCount = ses.CreateCriteria<Child>().SetProjection(new NHibernate.Criterion.IProjection[] { NHibernate.Criterion.Projections.Max("Id") }).UniqueResult<int>();
+                    int childCount = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
                     // Filtered to fathers that have children, so the child lookup on the next
                     // lines has something to remove.
                     var fathers = ses.CreateCriteria<Father>().AddOrder(NHibernate.Criterion.Order.Asc("Id")).Add(Restrictions.IsNotEmpty("Children")).List<Father>();
