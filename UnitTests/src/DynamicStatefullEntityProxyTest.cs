@@ -67,8 +67,8 @@ namespace UnitTests
         [TestMethod]
         public void SaveNewFatherWithChildrenThenUpdateInDifferentSession()
         {
-            int fatherCount = 0;
-            int childCount = 0;
+            int maxFatherId = 0;
+            int maxChildId = 0;
 
             // Reads the highest existing ids first so the new records below get ids one above
             // them. For example, if Max("Id") returns 7 the new father gets 8. Two runs at once
@@ -77,8 +77,8 @@ namespace UnitTests
             {
                 using (var tr = ses.BeginTransaction())
                 {
-                    fatherCount = ses.CreateCriteria<Father>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
-                    childCount = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
+                    maxFatherId = ses.CreateCriteria<Father>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
+                    maxChildId = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
                 }
             }
 
@@ -91,9 +91,9 @@ namespace UnitTests
                     var fact = new StatefullEntityProxyFactory();
                    
                     f = fact.InstantiateEntityProxy<Father>();
-                    f.Id = fatherCount + 1;
+                    f.Id = maxFatherId + 1;
                     Child ch = fact.InstantiateEntityProxy<Child>();
-                    ch.Id = childCount + 1;
+                    ch.Id = maxChildId + 1;
                     // The child is keyed by its own id, so the id must be set before Add. A second
                     // child with the same id would make the dictionary throw.
                     f.Children.Add(ch.Id, ch);
@@ -163,7 +163,7 @@ namespace UnitTests
             {
                 using (var tr = ses.BeginTransaction())
                 {
-                    int childCount = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
+                    int maxChildId = ses.CreateCriteria<Child>().SetProjection(Projections.Max("Id")).UniqueResult<int>();
                     // Filtered to fathers that have children, so the child lookup on the next
                     // lines has something to remove.
                     var fathers = ses.CreateCriteria<Father>().AddOrder(NHibernate.Criterion.Order.Asc("Id")).Add(Restrictions.IsNotEmpty("Children")).List<Father>();
@@ -181,7 +181,7 @@ namespace UnitTests
                     // A new factory instance is created here, so proxies do not depend on sharing
                     // one factory.
                     var c = new StatefullEntityProxyFactory().InstantiateEntityProxy<Child>();
-                    c.Id = childCount + 1;
+                    c.Id = maxChildId + 1;
                     c.Name = "yabayey2";
                     f2.Children.Add(c.Id, c);
                     c.Father = f2;
