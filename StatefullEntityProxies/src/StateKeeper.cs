@@ -179,8 +179,8 @@ namespace StatefullEntityProxies
                 }
 
             }
-            #endregion
 
         }
+        #endregion
     }
 }
